@@ -132,7 +132,6 @@ namespace PredixMachineService
             }
             catch (Exception e)
             {
-                Stop();
                 throw e;
             }
 
@@ -154,7 +153,6 @@ namespace PredixMachineService
             }
             catch (Exception e)
             {
-                Stop();
                 throw e;
             }
 
@@ -212,7 +210,7 @@ namespace PredixMachineService
             String path = Path.GetFullPath(AppDomain.CurrentDomain.BaseDirectory + "..\\..");
             if (!File.Exists(path + pathToStart))
             {
-                PredixMachineServiceException e = new PredixMachineServiceException("The service cannot find the start_container.bat script.  The service executable should not be moved from bin/service_installation.  Current path is " + path + pathToStart);
+                PredixMachineServiceException e = new PredixMachineServiceException("The service cannot find the start_predixmachine.bat script.  The service executable should not be moved from bin/service_installation.  Current path is " + path + pathToStart);
                 // Exit code 3 marks a missing script, distinct from 160 used for invalid
                 // arguments.
                 this.ExitCode = 3;
@@ -220,7 +218,7 @@ namespace PredixMachineService
             }
             if (!File.Exists(path + pathToStop))
             {
-                PredixMachineServiceException e = new PredixMachineServiceException("The service cannot find the stop_container.bat script.  The service executable should not be moved from bin/service_installation.  Current path is " + path + pathToStop);
+                PredixMachineServiceException e = new PredixMachineServiceException("The service cannot find the stop_predixmachine.bat script.  The service executable should not be moved from bin/service_installation.  Current path is " + path + pathToStop);
                 this.ExitCode = 3;
                 throw e;
             }

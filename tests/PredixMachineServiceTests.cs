@@ -80,6 +80,34 @@ namespace PredixMachineService.Tests
             Assert.Equal("stop_predixmachine.bat  " + Path.Combine(gateway, "bin"), File.ReadAllLines(Path.Combine(gateway, "gateway.log")).Last());
         }
 
+        [Theory]
+        [InlineData("--bogus")]
+        [InlineData("--force-root", "--bogus")]
+        public void InvalidArgumentsEndTheStartWithExitCode160(params String[] args)
+        {
+            String gateway = NewGateway();
+            ServiceHost host = Host(gateway);
+
+            Assert.Equal("Invalid arguments", host.Call("OnStart", args));
+            Assert.Equal(160, host.ExitCode);
+            Assert.Empty(Log(gateway, 1));
+        }
+
+        [Fact]
+        public void MissingScriptsEndTheStartWithExitCode3AndTheStopWithItsOwnError()
+        {
+            String gateway = NewGateway();
+            foreach (String script in Directory.GetFiles(Path.Combine(gateway, "bin")))
+            {
+                File.Delete(script);
+            }
+            ServiceHost host = Host(gateway);
+
+            Assert.StartsWith("The service cannot find the start_predixmachine.bat script.", host.Call("OnStart", "--force-root"));
+            Assert.Equal(3, host.ExitCode);
+            Assert.NotNull(host.Call("OnStop"));
+        }
+
         [Fact]
         public void InstallUtilFindsTheInstallerOfAnAutomaticService()
         {
