@@ -9,6 +9,9 @@ namespace PredixMachineService
         /// </summary>
         static void Main()
         {
+#if DEBUG
+            new PredixMachine().OnDebug();
+#else
             ServiceBase[] ServicesToRun;
             ServicesToRun = new ServiceBase[]
             {
@@ -17,6 +20,7 @@ namespace PredixMachineService
             // Blocks, dispatching service control requests, until every listed service has
             // stopped.
             ServiceBase.Run(ServicesToRun);
+#endif
         }
     }
 }

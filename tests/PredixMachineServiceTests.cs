@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -106,6 +107,24 @@ namespace PredixMachineService.Tests
             Assert.StartsWith("The service cannot find the start_predixmachine.bat script.", host.Call("OnStart", "--force-root"));
             Assert.Equal(3, host.ExitCode);
             Assert.NotNull(host.Call("OnStop"));
+        }
+
+        [Fact]
+        public void DebugExeStartsTheGatewayWithItsOwnCommandLine()
+        {
+            String gateway = NewGateway();
+            String bin = Path.Combine(gateway, "bin");
+            int runs = 0;
+            foreach (String args in new[] { "", "--force-root" })
+            {
+                using (Process mono = Process.Start("mono", Path.Combine(bin, "service_installation", "PredixMachineService.exe") + " " + args))
+                {
+                    mono.WaitForExit();
+                }
+                Log(gateway, ++runs);
+            }
+
+            Assert.Equal(new[] { "start_predixmachine.bat  " + bin, "start_predixmachine.bat --force-root " + bin }, Log(gateway, runs));
         }
 
         [Fact]
