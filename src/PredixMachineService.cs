@@ -129,6 +129,7 @@ namespace PredixMachineService
                 // The start script is launched without waiting, so the service reports as started
                 // while the script keeps running.
                 process.Start();
+                process.Dispose();
             }
             catch (Exception e)
             {
@@ -150,6 +151,7 @@ namespace PredixMachineService
                 // Stop waits for the stop script to finish so the service does not report stopped
                 // before the script has run.
                 process.WaitForExit();
+                process.Dispose();
             }
             catch (Exception e)
             {
