@@ -124,7 +124,7 @@ namespace PredixMachineService
                 process.StartInfo.WorkingDirectory = pathToPredixMachine + pathToBin;
                 if (forceRoot)
                 {
-                    process.StartInfo.Arguments = PredixMachineService.PredixMachine.forceRootArg;
+                    process.StartInfo.Arguments = forceRootArg;
                 }
                 // The start script is launched without waiting, so the service reports as started
                 // while the script keeps running.
