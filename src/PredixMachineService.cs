@@ -181,9 +181,8 @@ namespace PredixMachineService
                     }
                     else
                     {
-                        PredixMachineServiceException e = new PredixMachineServiceException("Invalid arguments");
                         this.ExitCode = 160;
-                        throw e;
+                        throw new PredixMachineServiceException("Invalid arguments");
                     }
                 }
 
@@ -199,9 +198,8 @@ namespace PredixMachineService
             }
             else
             {
-                PredixMachineServiceException e = new PredixMachineServiceException("Invalid arguments");
                 this.ExitCode = 160;
-                throw e;
+                throw new PredixMachineServiceException("Invalid arguments");
             }
         }
 
@@ -212,17 +210,15 @@ namespace PredixMachineService
             String path = Path.GetFullPath(AppDomain.CurrentDomain.BaseDirectory + "..\\..");
             if (!File.Exists(path + pathToStart))
             {
-                PredixMachineServiceException e = new PredixMachineServiceException("The service cannot find the start_predixmachine.bat script.  The service executable should not be moved from bin/service_installation.  Current path is " + path + pathToStart);
                 // Exit code 3 marks a missing script, distinct from 160 used for invalid
                 // arguments.
                 this.ExitCode = 3;
-                throw e;
+                throw new PredixMachineServiceException("The service cannot find the start_predixmachine.bat script.  The service executable should not be moved from bin/service_installation.  Current path is " + path + pathToStart);
             }
             if (!File.Exists(path + pathToStop))
             {
-                PredixMachineServiceException e = new PredixMachineServiceException("The service cannot find the stop_predixmachine.bat script.  The service executable should not be moved from bin/service_installation.  Current path is " + path + pathToStop);
                 this.ExitCode = 3;
-                throw e;
+                throw new PredixMachineServiceException("The service cannot find the stop_predixmachine.bat script.  The service executable should not be moved from bin/service_installation.  Current path is " + path + pathToStop);
             }
             this.pathToPredixMachine = path;
         }
